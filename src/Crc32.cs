@@ -1,0 +1,6 @@
+namespace HABGSync
+{
+    class Crc32 : Force.Crc32.Crc32Algorithm
+    {
+    }
+}
