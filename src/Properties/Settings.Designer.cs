@@ -22,5 +22,14 @@ namespace HABGSync.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string PeopleApiBaseUri {
+            get {
+                return ((string)(this["PeopleApiBaseUri"]));
+            }
+        }
     }
 }
