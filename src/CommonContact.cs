@@ -432,7 +432,7 @@ namespace HABGSync
 				return a == b;
 			}
 			//treats null and blank as the same
-			return Convert.ToString(a) == Convert.ToString(b);
+			return (a ?? String.Empty) == (b ?? String.Empty);
 		}
 
 		/// <summary>

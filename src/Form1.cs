@@ -47,35 +47,52 @@ namespace HABGSync
         {
             if (m_syncthread != null)
                 return;
-            m_syncthread = new Thread(m_worker.StartSync);
+            m_syncthread = new Thread(RunSync);
             m_syncthread.IsBackground = true;
             m_syncthread.Start();
             timer1.Start();
+        }
+
+        private void RunSync()
+        {
+            m_worker.StartSync();
+            // The end is handled on the window's own thread.
+            BeginInvoke(new MethodInvoker(EndSync));
         }
 
         private void timer1_Tick(object sender, EventArgs e)
         {
             labelStatus.Text = SyncWorker.Status;
             progressBar1.Value = SyncWorker.PercentDone;
+        }
 
-            if (!m_worker.IsSyncDone())
-                return;
-
+        private void EndSync()
+        {
             timer1.Stop();
             Program.RetVal = m_worker.RetValue;
 
-            // A hidden sync that failed opens the log, as the user saw nothing of it.
-            if (m_bHidden && Program.RetVal <= -2 && Program.RetVal >= -4)
-            {
-                try
-                {
-                    Process.Start(Program.HABGSyncLog);
-                }
-                catch (Exception)
-                {
-                }
-            }
             Close();
+            if (m_bHidden)
+            {
+                // A hidden sync that failed opens the log, as the user saw nothing of it.
+                if (Program.RetVal <= -2 && Program.RetVal >= -4)
+                {
+                    try
+                    {
+                        string log = Program.HABGSyncLog.Replace('\\', System.IO.Path.DirectorySeparatorChar);
+                        // Elsewhere than Windows the desktop's opener takes the file.
+                        if (Environment.OSVersion.Platform == PlatformID.Unix)
+                            Process.Start("xdg-open", "\"" + log + "\"");
+                        else
+                            Process.Start(log);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+                // A window never shown ends no message loop by closing.
+                Application.ExitThread();
+            }
         }
 
         private void buttonCancel_Click(object sender, EventArgs e)
