@@ -61,7 +61,7 @@ class Store:
                 out[f] = p[f]
         if "photos" in wanted:
             if p["resourceName"] in self.photos:
-                out["photos"] = [{"url": "%sphotos/%s/%d.jpg" % (self.base, p["resourceName"][8:], p["seq"]),
+                out["photos"] = [{"url": "%sphotos/%s/%d.jpg" % (self.base, p["resourceName"][7:], p["seq"]),
                                   "metadata": {"primary": True}}]
             else:
                 out["photos"] = [{"url": self.base + "photos/default.jpg", "default": True}]
