@@ -155,23 +155,21 @@ namespace HABGSync.Tests
         public int StartSync()
         {
             SyncWorker worker = new SyncWorker();
-            using (new Timer(_ => Boxes += CloseBoxes(), null, 500, 500))
+            using (new Timer(_ => CloseBoxes(), null, 500, 500))
             {
                 worker.StartSync();
             }
             return worker.RetValue;
         }
 
-        /// <summary>Closes the message boxes on the screen; returns how many.</summary>
-        public static int CloseBoxes()
+        /// <summary>Closes the message boxes on the screen, counting them first.</summary>
+        private void CloseBoxes()
         {
-            int closed = 0;
             foreach (string w in Run("xdotool", "search", "--onlyvisible", "--name", "Handy Address Book").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
+                Interlocked.Increment(ref Boxes);
                 Run("xdotool", "key", "--window", w, "Return");
-                closed++;
             }
-            return closed;
         }
 
         public static string Run(string program, params string[] args)
