@@ -50,9 +50,7 @@ namespace HABGSync.Tests
             {
                 // Google refuses a second group of a name it has.
                 s.Handy("add-category", "Golf");
-                s.Handy("add-category", "Golf ");
-                File.WriteAllText(Path.Combine(s.Home, "config", "Handy Address Book", "HandyBook.json"),
-                    File.ReadAllText(Path.Combine(s.Home, "config", "Handy Address Book", "HandyBook.json")).Replace("Golf \"", "Golf\""));
+                s.Handy("add-category", "Golf");
                 Assert.Equal(-3, s.Sync(1));
                 Assert.True(s.Boxes > 0);
                 Assert.Contains("Google API Error (Conflict", s.Log());
