@@ -50,7 +50,9 @@ namespace HABGSync
             m_syncthread = new Thread(RunSync);
             m_syncthread.IsBackground = true;
             m_syncthread.Start();
-            timer1.Start();
+            // Hidden, there is nothing to show: a timer on a window never shown would only spin.
+            if (!m_bHidden)
+                timer1.Start();
         }
 
         private void RunSync()
