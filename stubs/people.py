@@ -29,6 +29,7 @@ class Store:
         self.lock = threading.Lock()
         self.seq = 0                 # change counter behind the sync tokens
         self.next_id = 1
+        self.next_group = 1
         self.people = {}             # resourceName -> stored person (deleted ones kept as marks)
         self.photos = {}             # resourceName -> JPEG bytes
         self.groups = {"contactGroups/" + g: {"resourceName": "contactGroups/" + g, "name": g,
@@ -124,8 +125,8 @@ class Store:
             raise ApiError(400, "INVALID_ARGUMENT", "Contact group name is required")
         if any(g["name"] == name for g in self.groups.values()):
             raise ApiError(409, "ALREADY_EXISTS", "Contact group name already exists: " + name)
-        rn = "contactGroups/%x" % (0x1000 + self.next_id)
-        self.next_id += 1
+        rn = "contactGroups/%x" % (0x1000 + self.next_group)
+        self.next_group += 1
         self.groups[rn] = {"resourceName": rn, "name": name, "groupType": "USER_CONTACT_GROUP"}
         return self.groups[rn]
 
