@@ -16,11 +16,9 @@ namespace Google.Apis.PeopleService.v1
             : base(initializer)
         {
             People = new PeopleResource(this);
-            ContactGroups = new ContactGroupsResource(this);
         }
 
         public PeopleResource People { get; private set; }
-        public ContactGroupsResource ContactGroups { get; private set; }
 
         public override string Name { get { return "people"; } }
         public override string BaseUri { get { return BaseUriOverride ?? "https://people.googleapis.com/"; } }
@@ -96,14 +94,8 @@ namespace Google.Apis.PeopleService.v1
 
         public enum SourcesEnum
         {
-            [StringValue("READ_SOURCE_TYPE_UNSPECIFIED")]
-            READSOURCETYPEUNSPECIFIED,
-            [StringValue("READ_SOURCE_TYPE_PROFILE")]
-            READSOURCETYPEPROFILE,
             [StringValue("READ_SOURCE_TYPE_CONTACT")]
-            READSOURCETYPECONTACT,
-            [StringValue("READ_SOURCE_TYPE_DOMAIN_CONTACT")]
-            READSOURCETYPEDOMAINCONTACT
+            READSOURCETYPECONTACT
         }
 
         [RequestParameter("personFields", RequestParameterType.Query)]
