@@ -51,10 +51,6 @@ def save(book):
         json.dump(book, f, indent=1)
 
 
-def now():
-    return time.time()
-
-
 def encode(value):
     return value.replace("\\", "\\\\").replace("\r\n", "\\n").replace("\r", "\\n").replace("\n", "\\n")
 
@@ -104,7 +100,7 @@ def set_fields(c, fields):
     c["fields"].update(fields)
     if "CATEGORIES" in fields:
         c["fields"]["CATEGORIES"] = ", ".join(x.strip() for x in fields["CATEGORIES"].split(",") if x.strip())
-    c["changed"] = now()
+    c["changed"] = time.time()
 
 
 def add_contact(book, fields):
@@ -124,7 +120,7 @@ def find(book, cid):
 
 def mark_deleted(c):
     c["deleted"] = True
-    c["changed"] = now()
+    c["changed"] = time.time()
 
 
 def handle(command):

@@ -54,18 +54,11 @@ namespace HABGSync.Tests
             return Path.Combine(GSync, name);
         }
 
-        public void StartHandy()
+        private void StartHandy()
         {
             m_handy = Python("handy.py", "serve");
             for (int i = 0; i < 100 && !System.IO.File.Exists(Path.Combine(Home, "handy.sock")); i++)
                 Thread.Sleep(50);
-        }
-
-        public void StopHandy()
-        {
-            m_handy.Kill();
-            m_handy.WaitForExit();
-            System.IO.File.Delete(Path.Combine(Home, "handy.sock"));
         }
 
         public void Dispose()

@@ -223,7 +223,7 @@ namespace HABGSync.Tests
 
                 // Up to Google, then Google's copy replaces Handy's.
                 Assert.Equal(1, s.Sync(1));
-                JObject person = (JObject)s.GooglePeople().Single();
+                Assert.Single(s.GooglePeople());
                 Assert.Equal(1, s.Sync(2));
 
                 SyncWorker.OurLogger = new Logger();
