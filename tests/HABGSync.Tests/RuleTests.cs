@@ -105,9 +105,8 @@ namespace HABGSync.Tests
                 s.Handy("add", "FIRSTNAME=Bob", "LASTNAME=Both");
                 Assert.Equal(1, s.Sync(0));
                 Thread.Sleep(1500);
-                var people = s.GooglePeople();
-                string ann = (string)people.Single(p => (string)p["names"][0]["givenName"] == "Ann")["resourceName"];
-                string bob = (string)people.Single(p => (string)p["names"][0]["givenName"] == "Bob")["resourceName"];
+                string ann = s.GoogleID("Ann");
+                string bob = s.GoogleID("Bob");
                 // Ann edited on both sides; Bob deleted on Google but edited in Handy.
                 s.Handy("edit", "1", "HOMEPHONE=111");
                 s.Google("PATCH", ann + ":updateContact?updatePersonFields=phoneNumbers", "{\"phoneNumbers\":[{\"type\":\"home\",\"value\":\"222\"}]}");

@@ -73,7 +73,12 @@ namespace HABGSync.Tests
 
         private static Process Python(string script, params string[] args)
         {
-            var psi = new ProcessStartInfo("python3", string.Join(" ", new[] { Path.Combine(Stubs, script) }.Concat(args).Select(Quote)));
+            return Start("python3", new[] { Path.Combine(Stubs, script) }.Concat(args).ToArray());
+        }
+
+        private static Process Start(string program, string[] args)
+        {
+            var psi = new ProcessStartInfo(program, string.Join(" ", args.Select(Quote)));
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             return Process.Start(psi);
@@ -117,6 +122,12 @@ namespace HABGSync.Tests
             return Google("GET", "people/me/connections?personFields=names,phoneNumbers,memberships,metadata")["connections"].ToList();
         }
 
+        /// <summary>The resource name of the Google person of the given first name.</summary>
+        public string GoogleID(string given)
+        {
+            return (string)GooglePeople().Single(p => (string)p["names"][0]["givenName"] == given)["resourceName"];
+        }
+
         public List<string> GoogleGroups()
         {
             return Google("GET", "contactGroups?pageSize=100")["contactGroups"].Select(g => (string)g["name"]).ToList();
@@ -158,20 +169,22 @@ namespace HABGSync.Tests
         /// <summary>Closes the message boxes on the screen, counting them first.</summary>
         private void CloseBoxes()
         {
-            foreach (string w in Run("xdotool", "search", "--onlyvisible", "--name", "Handy Address Book").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string w in VisibleWindows())
             {
                 Interlocked.Increment(ref Boxes);
                 Run("xdotool", "key", "--window", w, "Return");
             }
         }
 
+        /// <summary>The program's windows on the screen: its own, and its message boxes.</summary>
+        private static string[] VisibleWindows()
+        {
+            return Run("xdotool", "search", "--onlyvisible", "--name", "Handy Address Book").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
         public static string Run(string program, params string[] args)
         {
-            var psi = new ProcessStartInfo(program, string.Join(" ", args.Select(Quote)));
-            psi.UseShellExecute = false;
-            psi.RedirectStandardOutput = true;
-            psi.RedirectStandardError = true;
-            Process p = Process.Start(psi);
+            Process p = Start(program, args);
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             return output;
@@ -196,8 +209,7 @@ namespace HABGSync.Tests
             string first = null;
             while (!p.WaitForExit(200))
             {
-                string[] shown = Run("xdotool", "search", "--onlyvisible", "--name", "Handy Address Book").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (string w in shown)
+                foreach (string w in VisibleWindows())
                 {
                     if (seen.Add(w) && first == null)
                     {

@@ -74,9 +74,8 @@ namespace HABGSync.Tests
                 s.Handy("edit", "1", "HOMEPHONE=111");
                 s.Handy("delete", cy.ToString());
                 s.AddGooglePerson("Fay", "Google");
-                var people = s.GooglePeople();
-                string bob = (string)people.Single(p => (string)p["names"][0]["givenName"] == "Bob")["resourceName"];
-                string dan = (string)people.Single(p => (string)p["names"][0]["givenName"] == "Dan")["resourceName"];
+                string bob = s.GoogleID("Bob");
+                string dan = s.GoogleID("Dan");
                 s.Google("PATCH", bob + ":updateContact?updatePersonFields=phoneNumbers", "{\"phoneNumbers\":[{\"type\":\"mobile\",\"value\":\"999\"}]}");
                 s.Google("POST", "people:batchDeleteContacts", "{\"resourceNames\":[\"" + dan + "\"]}");
 
