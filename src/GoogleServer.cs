@@ -789,7 +789,7 @@ namespace HABGSync
         }
 
         // When our update batch returns, make sure we aren't keeping around out of date resource names
-        private void UpddateGoogleIDFromBatchUpdateRequest(BatchUpdateContactsResponse batchUpdateContactsResponse, List<CommonContact> contactlist)
+        private void UpddateGoogleIDFromBatchUpdateRequest(BatchUpdateContactsResponse batchUpdateContactsResponse, List<CommonContact> contactlist, Dictionary<string, Person> sentpersons)
         {
             foreach (var pr in batchUpdateContactsResponse.UpdateResult)
             {
@@ -836,6 +836,9 @@ namespace HABGSync
                         {
                             SyncWorker.OurLogger.Log("Google returned RequestedResourceName during UpdateContacts not found", LogLevels.Standard);
                         }
+                        // The person sent is the one read before the update: it takes the new name
+                        // too, so the photo pass still finds it for this contact.
+                        sentpersons[ppr.RequestedResourceName].ResourceName = ppr.Person.ResourceName;
                     }
 
                     // Update sync time info (in case photo doesn't get updated)
@@ -2800,7 +2803,7 @@ namespace HABGSync
                         {
                             bupr.Contacts = modified;
                             busr = peopleResource.BatchUpdateContacts(bupr).Execute();
-                            UpddateGoogleIDFromBatchUpdateRequest(busr, contactlist);
+                            UpddateGoogleIDFromBatchUpdateRequest(busr, contactlist, modified);
                             ell = 0;
                             modified.Clear();
                         }
@@ -2811,7 +2814,7 @@ namespace HABGSync
                     {
                         bupr.Contacts = modified;
                         busr = peopleResource.BatchUpdateContacts(bupr).Execute();
-                        UpddateGoogleIDFromBatchUpdateRequest(busr, contactlist);
+                        UpddateGoogleIDFromBatchUpdateRequest(busr, contactlist, modified);
                     }
                 }
                 catch (GoogleApiException ex)

@@ -455,9 +455,15 @@ namespace HABGSync
         internal void UpdateMapCRC(string googleid, int hid, string newcrc)
         {
             string hids = hid.ToString();
+            string oldgid;
 
-            // Remove then Add lets this work whether or not the ID is already present; the ID pair
-            // itself is left untouched.
+            // A Google ID that Google changed on the update takes the place of the old one in the
+            // pair. Remove then Add lets this work whether or not the ID is already present.
+            if (m_Handy2GoogleIDs.TryGetValue(hids, out oldgid) && oldgid != googleid)
+            {
+                DeleteByHandyID(hid);
+                AddToMap(googleid, hid, newcrc);
+            }
             m_GoogleID2CRC.Remove(googleid);
             m_GoogleID2CRC.Add(googleid, newcrc);
             m_HandyID2CRC.Remove(hids);

@@ -8,6 +8,10 @@ contact groups and photos in memory while it runs.
 Every /v1/ call needs an "Authorization: Bearer ..." header. Errors come in Google's JSON error
 shape. Sync tokens count changes: a list with one returns the people changed after it, deleted
 ones with metadata.deleted; an unknown token is answered with 410.
+
+  POST /control/move?resourceName=people/cN   (no /v1/: for tests) the person's next update gives it
+                                              a new resource name, as Google's linking does; the
+                                              old name still reads it
 """
 import argparse, base64, datetime, gzip, json, sys, threading, time, urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -32,6 +36,8 @@ class Store:
         self.next_group = 1
         self.people = {}             # resourceName -> stored person (deleted ones kept as marks)
         self.photos = {}             # resourceName -> JPEG bytes
+        self.moves = set()           # people to take a new resourceName at their next update
+        self.aliases = {}            # old resourceName -> new one
         self.groups = {"contactGroups/" + g: {"resourceName": "contactGroups/" + g, "name": g,
                                               "groupType": "SYSTEM_CONTACT_GROUP"} for g in SYSTEM_GROUPS}
         self.last_time = 0.0
@@ -46,7 +52,7 @@ class Store:
         p["metadata"] = {"sources": [{"type": "CONTACT", "id": p["resourceName"][8:], "updateTime": stamp}]}
 
     def get(self, rn):
-        p = self.people.get(rn)
+        p = self.people.get(self.aliases.get(rn, rn))
         if p is None or p.get("deleted"):
             raise ApiError(404, "NOT_FOUND", "Requested entity was not found: " + rn)
         return p
@@ -97,6 +103,14 @@ class Store:
             raise ApiError(400, "INVALID_ARGUMENT", "updatePersonFields mask is required")
         p = self.get(rn)
         self.write(p, person, fields)
+        if p["resourceName"] in self.moves:
+            self.moves.remove(p["resourceName"])
+            old, p["resourceName"] = p["resourceName"], "people/c%d" % self.next_id
+            self.next_id += 1
+            self.people[p["resourceName"]] = self.people.pop(old)
+            self.aliases[old] = p["resourceName"]
+            if old in self.photos:
+                self.photos[p["resourceName"]] = self.photos.pop(old)
         self.touch(p)
         return p
 
@@ -183,6 +197,9 @@ class Handler(BaseHTTPRequestHandler):
                 if rn not in s.photos:
                     raise ApiError(404, "NOT_FOUND", "No photo")
                 return self.reply(200, s.photos[rn], "image/jpeg")
+            if method == "POST" and path == "/control/move":
+                s.moves.add(q["resourceName"])
+                return self.reply(200, {})
             if not (self.headers.get("Authorization") or "").startswith("Bearer "):
                 raise ApiError(401, "UNAUTHENTICATED", "Request is missing required authentication credential.")
             with s.lock:
@@ -224,12 +241,12 @@ class Handler(BaseHTTPRequestHandler):
                 photo = base64.b64decode(body.get("photoBytes") or "")
                 if not photo.startswith(b"\xff\xd8"):
                     raise ApiError(400, "INVALID_ARGUMENT", "Invalid photo bytes")
-                s.photos[rn] = photo
+                s.photos[p["resourceName"]] = photo
                 s.touch(p)
                 return {"person": s.view(p, body.get("personFields"))}
             if method == "DELETE" and verb == "deleteContactPhoto":
                 p = s.get(rn)
-                s.photos.pop(rn, None)
+                s.photos.pop(p["resourceName"], None)
                 s.touch(p)
                 return {"person": s.view(p, q.get("personFields"))}
         if path == "/v1/contactGroups" and method == "GET":

@@ -74,8 +74,11 @@ namespace HABGSync.Tests
                 s.Handy("edit", "1", "HOMEPHONE=111");
                 s.Handy("delete", cy.ToString());
                 s.AddGooglePerson("Fay", "Google");
+                string ann = s.GoogleID("Ann");
                 string bob = s.GoogleID("Bob");
                 string dan = s.GoogleID("Dan");
+                // Google gives Ann a new resource name when her edit from Handy reaches it.
+                s.Google("POST", "../control/move?resourceName=" + ann);
                 s.Google("PATCH", bob + ":updateContact?updatePersonFields=phoneNumbers", "{\"phoneNumbers\":[{\"type\":\"mobile\",\"value\":\"999\"}]}");
                 s.Google("POST", "people:batchDeleteContacts", "{\"resourceNames\":[\"" + dan + "\"]}");
 
@@ -87,6 +90,8 @@ namespace HABGSync.Tests
                 Assert.Equal("999", (string)s.HandyContacts().Single(c => (string)c["FIRSTNAME"] == "Bob")["MOBILEPHONE"]);
                 Assert.Equal("111", (string)s.GooglePeople().Single(p => (string)p["names"][0]["givenName"] == "Ann")["phoneNumbers"][0]["value"]);
                 Assert.Equal("4", Map(s)[Map(s).Length - 2]);
+                Assert.NotEqual(ann, s.GoogleID("Ann"));
+                Assert.Contains(s.GoogleID("Ann") + "\t1\t", File.ReadAllText(s.File("IDMap.txt")));
 
                 // The program's own writes do not come back as changes.
                 Thread.Sleep(1500);
