@@ -245,12 +245,13 @@ namespace HABGSync
             SyncWorker.OurLogger.Log(String.Format("Google sync token written to map: {0}", gserver.SyncToken), LogLevels.Detailed);
             DateTime currenttime = DateTime.UtcNow;
             string crc;
-            StreamWriter docwriter = null;
+            StringWriter docwriter = null;
             try
             {
                 int count = 0;
-                // Passing false overwrites the existing map rather than appending to it.
-                docwriter = new StreamWriter(Program.HABGSyncMap, false);
+                // The map is built in memory and replaces the file only once it is complete, so a
+                // failure midway leaves the existing map as it was.
+                docwriter = new StringWriter();
 
                 docwriter.WriteLine("STARTMAP");
                 docwriter.WriteLine("3");           //file format version
@@ -266,7 +267,7 @@ namespace HABGSync
                 docwriter.WriteLine(gserver.SyncToken);
 
                 // Writes from the in-memory tables; every local ID must also have a checksum,
-                // otherwise the file is not completed.
+                // otherwise the file is not written.
                 foreach (KeyValuePair<string, string> entry in m_Google2HandyIDs)
                 {
                     if (!m_HandyID2CRC.TryGetValue(entry.Value, out crc))
@@ -280,6 +281,7 @@ namespace HABGSync
                 // count.
                 docwriter.WriteLine("{0}", count);
                 docwriter.WriteLine("ENDMAP");
+                File.WriteAllText(Program.HABGSyncMap, docwriter.ToString());
             }
             catch (UnauthorizedAccessException e)
             {
@@ -291,8 +293,6 @@ namespace HABGSync
             }
             finally
             {
-                // Closing in finally flushes what was written, even when an exception leaves the
-                // file incomplete.
                 if (docwriter != null)
                     docwriter.Close();
             }
@@ -316,12 +316,12 @@ namespace HABGSync
             SyncWorker.OurLogger.Log(String.Format("Google sync token written to map: {0}", gserver.SyncToken), LogLevels.Detailed);
             DateTime currenttime = DateTime.UtcNow;
             string crc;
-            StreamWriter docwriter = null;
+            StringWriter docwriter = null;
 
             try
             {
                 int count = 0;
-                docwriter = new StreamWriter(Program.HABGSyncMap, false);
+                docwriter = new StringWriter();
 
                 docwriter.WriteLine("STARTMAP");
                 docwriter.WriteLine("3");           //file format version
@@ -347,6 +347,7 @@ namespace HABGSync
                 }
                 docwriter.WriteLine("{0}", count);
                 docwriter.WriteLine("ENDMAP");
+                File.WriteAllText(Program.HABGSyncMap, docwriter.ToString());
             }
             catch (UnauthorizedAccessException e)
             {

@@ -45,7 +45,7 @@ namespace HABGSync.Tests
         }
 
         [Fact]
-        public void LoadMapRejectsBrokenFilesAndIgnoresAnotherBookOrAccount()
+        public void MapRejectsBrokenFilesIgnoresAnotherBookOrAccountAndOutlastsAFailedStore()
         {
             using (var s = new StandIns(false))
             {
@@ -70,6 +70,14 @@ namespace HABGSync.Tests
                 Assert.Throws<ApplicationException>(() => load(good.Take(10).ToArray()));
                 Assert.Throws<ApplicationException>(() => load(good.Select((l, i) => i == 9 ? "2" : l).ToArray()));
                 Assert.Throws<ApplicationException>(() => load(good.Select((l, i) => i == 8 ? "people/c1\t7" : l).ToArray()));
+
+                // A contact without IDs stops the store, and the stored map stays as it was.
+                Assert.True(load(good));
+                Program.HABGSyncLog = s.File("GSyncLog.txt");
+                SyncWorker.OurLogger = new Logger();
+                Assert.Throws<ApplicationException>(() => mapper.StoreMap(new List<CommonContact> { new CommonContact() }, new GoogleServer(StandIns.Account, "")));
+                SyncWorker.OurLogger.Dispose();
+                Assert.Equal(good, File.ReadAllLines(Program.HABGSyncMap));
             }
         }
 
