@@ -404,9 +404,9 @@ namespace HABGSync
 
 			Crc32 crc = new Crc32();
 			String rethash = String.Empty;
-			// The built string is encoded as ASCII before hashing, so characters outside ASCII
-			// reach the CRC as the encoder's replacement byte.
-			byte[] crcstringbytes = new System.Text.ASCIIEncoding().GetBytes(crcstring);
+			// The built string is encoded as UTF-8 before hashing, so every character reaches the
+			// CRC as its own bytes.
+			byte[] crcstringbytes = new System.Text.UTF8Encoding().GetBytes(crcstring);
 			// Each hash byte becomes two lowercase hex digits, for example 0x0A gives "0a".
 			foreach (byte b in crc.ComputeHash(crcstringbytes))
 			{

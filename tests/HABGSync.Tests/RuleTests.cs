@@ -24,10 +24,11 @@ namespace HABGSync.Tests
         }
 
         [Fact]
-        public void ChecksumIgnoresCategoryOrderButNotTextMovedBetweenFields()
+        public void ChecksumIgnoresCategoryOrderButNotTextMovedBetweenFieldsOrAnyCharacterChanged()
         {
             Assert.Equal(CommonContact.CommonContact2CRC(Contact("a", "b", "X", "Y")), CommonContact.CommonContact2CRC(Contact("a", "b", "Y", "X")));
             Assert.NotEqual(CommonContact.CommonContact2CRC(Contact("ab", "")), CommonContact.CommonContact2CRC(Contact("a", "b")));
+            Assert.NotEqual(CommonContact.CommonContact2CRC(Contact("Zoë", "b")), CommonContact.CommonContact2CRC(Contact("Zoè", "b")));
             Assert.Matches("^[0-9a-f]{8}$", CommonContact.CommonContact2CRC(Contact("a", "b")));
         }
 
