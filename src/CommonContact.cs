@@ -374,9 +374,9 @@ namespace HABGSync
 			crcstring += "t";
 			foreach (string category in sortedCategories)
 			{
-				// Only the "Contacts" spelling of the system group is left out of the checksum
-				// here.
-				if (category != GoogleSystemGroups.MyContacts)
+				// Both spellings of the system contacts group are left out of the checksum, as
+				// AreEqual ignores them.
+				if (category != GoogleSystemGroups.MyContacts && category != GoogleSystemGroups.MyContacts_PAPI)
 					crcstring += category;
 			}
 
