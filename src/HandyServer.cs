@@ -560,8 +560,8 @@ namespace HABGSync
                 sw.WriteLine("{0}", Googlecustomcategories.Count);
                 foreach (string LG in Googlecustomcategories)
                 {
-                    // Category names are written raw, not through encode_handyfield.
-                    sw.WriteLine(LG);
+                    // Category names are escaped like every other Handy field.
+                    sw.WriteLine(encode_handyfield(LG));
                 }
                 sw.WriteLine("ENDDATA");
             }

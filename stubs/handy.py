@@ -146,7 +146,7 @@ def handle(command):
     elif command == 3:
         book["categories"] = []
     elif command == 4:
-        book["categories"] += [n for n in request if n not in book["categories"]]
+        book["categories"] += [decode(n) for n in request if decode(n) not in book["categories"]]
     elif command == 5:
         body += [str(add_contact(book, fields)["id"]) for _, fields in parse_contacts(request)]
     elif command == 6:
