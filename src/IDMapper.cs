@@ -142,7 +142,7 @@ namespace HABGSync
                 }
                 if (!parsedok)
                 {
-                    GoogleLastSync = DateTime.ParseExact(lines[5], format, null);
+                    GoogleLastSync = DateTime.ParseExact(lines[5], format, null).ToUniversalTime();
                     HandyLastSync = DateTime.ParseExact(lines[6], format, null);
                 }
                 LastToken = "";
