@@ -109,7 +109,10 @@ namespace HABGSync
 
             // Deleted contacts log only their IDs, with no checksum or fields.
             if (c.Deleted)
+            {
+                sw.WriteLine("   ---------- contact end   ----------");
                 return;
+            }
 
             sw.WriteLine("CRC: {0}", CommonContact.CommonContact2CRC(c));
 
