@@ -1891,9 +1891,11 @@ namespace HABGSync
                             {
                                 using (MemoryStream inBuffer = new MemoryStream(wc.DownloadData(p.Url)))
                                 {
-                                    System.Drawing.Image im = System.Drawing.Image.FromStream(inBuffer);
-                                    // Have to clone from the stream or else you'll be accessing memory from the memory stream beyond its scope
-                                    c.PhotoImage = new System.Drawing.Bitmap(im);
+                                    using (System.Drawing.Image im = System.Drawing.Image.FromStream(inBuffer))
+                                    {
+                                        // Have to clone from the stream or else you'll be accessing memory from the memory stream beyond its scope
+                                        c.PhotoImage = new System.Drawing.Bitmap(im);
+                                    }
                                 }
                             }
                             c.PhotoState = PhotoStates.JPEGPhoto;
