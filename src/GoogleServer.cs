@@ -134,7 +134,7 @@ namespace HABGSync
             pss = new PeopleServiceService(new BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
-                ApplicationName = string.Format("CallaZo-{0}-v{1}", "Handy Address Book Sync to Google", 1),
+                ApplicationName = string.Format("CallaZo-{0}-v{1}", Constants.szGSyncAppName, Constants.VERSION),
                 // Empty by default; set, it points the service at another address.
                 BaseUri = string.IsNullOrEmpty(Properties.Settings.Default.PeopleApiBaseUri) ? null : Properties.Settings.Default.PeopleApiBaseUri
             });

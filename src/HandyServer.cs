@@ -55,15 +55,15 @@ namespace HABGSync
         /// </summary>
         private string[] SendHandyMessage(HandyCommands command, IntPtr argument)
         {
-            IntPtr ptrHandyWnd = Win32APIs.FindWindow("Handy Address Book", null);
+            IntPtr ptrHandyWnd = Win32APIs.FindWindow(Constants.szHandyClientAppName, null);
             if (ptrHandyWnd == IntPtr.Zero)
             {
-                throw new ApplicationException(String.Format("We could not find the main {0} window", "Handy Address Book"));
+                throw new ApplicationException(String.Format("We could not find the main {0} window", Constants.szHandyClientAppName));
             }
-            uint WM_HABGSYNC = 1034; // The Handy main window recognizes this user-defined message
-            // SendMessage does not return until the Handy window has handled the message. That is
-            // why the reply file can be read straight after, with no waiting or polling.
-            Win32APIs.SendMessage(ptrHandyWnd, WM_HABGSYNC, (IntPtr)(int)command, argument);
+            // The Handy main window recognizes this user-defined message. SendMessage does not
+            // return until the Handy window has handled the message. That is why the reply file can
+            // be read straight after, with no waiting or polling.
+            Win32APIs.SendMessage(ptrHandyWnd, Constants.WM_HANDYGETDATA, (IntPtr)(int)command, argument);
 
             string[] response;
             try
@@ -82,7 +82,7 @@ namespace HABGSync
             // as this one.
             if (response.Length < 2 || response[0] != String.Format("STARTRESPONSE:{0},{1}", (IntPtr)(int)command, argument) || response[response.Length - 1] != "ENDRESPONSE")
             {
-                throw new ApplicationException(String.Format("Received invalid response to {0} ({1}-{2}) query", "Handy Address Book", (IntPtr)(int)command, argument));
+                throw new ApplicationException(String.Format("Received invalid response to {0} ({1}-{2}) query", Constants.szHandyClientAppName, (IntPtr)(int)command, argument));
             }
             return response;
         }
@@ -419,7 +419,7 @@ namespace HABGSync
                     }
                     continue;
                 }
-                throw new ApplicationException(String.Format("Unknown field in {0} contact description:\n{1}", "Handy Address Book", lines[i]));
+                throw new ApplicationException(String.Format("Unknown field in {0} contact description:\n{1}", Constants.szHandyClientAppName, lines[i]));
             }
             return handycontacts;
         }
@@ -506,7 +506,7 @@ namespace HABGSync
             // A successful reply has SUCCESS as its second line.
             if (response.Length < 2 || response[1] != "SUCCESS")
             {
-                throw new ApplicationException(String.Format("Error deleting all contacts in {0}", "Handy Address Book"));
+                throw new ApplicationException(String.Format("Error deleting all contacts in {0}", Constants.szHandyClientAppName));
             }
         }
 
@@ -518,7 +518,7 @@ namespace HABGSync
             string[] response = SendHandyMessage(HandyCommands.DeleteAllCategories, IntPtr.Zero);
             if (response.Length < 2 || response[1] != "SUCCESS")
             {
-                throw new ApplicationException(String.Format("Error deleting all categories in {0}", "Handy Address Book"));
+                throw new ApplicationException(String.Format("Error deleting all categories in {0}", Constants.szHandyClientAppName));
             }
         }
 
@@ -580,7 +580,7 @@ namespace HABGSync
             string[] response = SendHandyMessage(HandyCommands.AddCategories, IntPtr.Zero);
             if (response.Length < 2 || response[1] != "SUCCESS")
             {
-                throw new ApplicationException(String.Format("Error adding categories in {0}", "Handy Address Book"));
+                throw new ApplicationException(String.Format("Error adding categories in {0}", Constants.szHandyClientAppName));
             }
         }
         public void AddContacts(List<CommonContact> googlecontacts)
@@ -628,7 +628,7 @@ namespace HABGSync
             // contacts give five lines: the start line, SUCCESS, id, id, ENDRESPONSE.
             if (response.Length != 3 + googlecontacts.Count || response[1] != "SUCCESS")
             {
-                throw new ApplicationException(String.Format("Error adding contacts in {0}", "Handy Address Book"));
+                throw new ApplicationException(String.Format("Error adding contacts in {0}", Constants.szHandyClientAppName));
             }
 
             //  Associate successfully Added contacts with their handyids, so we can update them later if changed on Google
@@ -808,7 +808,7 @@ namespace HABGSync
             // lines.
             if (response.Length != 3 || response[1] != "SUCCESS")
             {
-                throw new ApplicationException(String.Format("Error deletings contacts in {0}", "Handy Address Book"));
+                throw new ApplicationException(String.Format("Error deletings contacts in {0}", Constants.szHandyClientAppName));
             }
         }
 
@@ -850,7 +850,7 @@ namespace HABGSync
             string[] response = SendHandyMessage(HandyCommands.UpdateContacts, IntPtr.Zero);
             if (response.Length != 3 || response[1] != "SUCCESS")
             {
-                throw new ApplicationException(String.Format("Error updating contacts in {0}", "Handy Address Book"));
+                throw new ApplicationException(String.Format("Error updating contacts in {0}", Constants.szHandyClientAppName));
             }
         }
         #endregion

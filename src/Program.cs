@@ -52,7 +52,7 @@ namespace HABGSync
 
             if (!bReqdPassed)
             {
-                MessageBox.Show("Google Sync application should only be started by the Handy program", "Handy Address Book");
+                MessageBox.Show("Google Sync application should only be started by the Handy program", Constants.szHandyClientAppName);
                 return 0;
             }
 

@@ -84,7 +84,7 @@ namespace HABGSync
                         if (String.Compare(hlist[i], hlist[j], true) == 0)
                         {
                             //this is a duplicate, just delete it
-                            string msg = String.Format("Duplicate category found in {0}.  Duplicate category is: {1}", "Handy Address Book", hlist[j]);
+                            string msg = String.Format("Duplicate category found in {0}.  Duplicate category is: {1}", Constants.szHandyClientAppName, hlist[j]);
                             OurLogger.Log(msg, LogLevels.Standard);
 
                             hlist.RemoveAt(j); //delete it
@@ -1131,7 +1131,7 @@ namespace HABGSync
 
                 //make sure we are talking the right protocol version
                 if (TalkVersion != 3)
-                    throw new ApplicationException(String.Format("Un-supported Google sync communication version.  Make sure you have the latest version of {0} installed.", "Handy Address Book Sync to Google"));
+                    throw new ApplicationException(String.Format("Un-supported Google sync communication version.  Make sure you have the latest version of {0} installed.", Constants.szGSyncAppName));
 
                 //check that the commands are properly formatted for the version requested
                 if (cmds.Length != 8)
@@ -1237,7 +1237,7 @@ namespace HABGSync
                 {
                     s = e.Message.Substring(6);
                 }
-                MessageBox.Show(s, "Handy Address Book Sync to Google");
+                MessageBox.Show(s, Constants.szGSyncAppName);
                 RetValue = -2;
             }
             catch (Google.GoogleApiException e)
@@ -1245,7 +1245,7 @@ namespace HABGSync
                 string s = String.Format("Google API Error ({0}-{1}): {2}", e.HttpStatusCode, Enum.GetName(typeof(HttpStatusCode), e.HttpStatusCode), e.Message);
                 OurLogger.Log(s, LogLevels.Standard);
                 OurLogger.Log(String.Format("Error Details:{0}", e), LogLevels.Standard);
-                MessageBox.Show(s, "Handy Address Book Sync to Google");
+                MessageBox.Show(s, Constants.szGSyncAppName);
                 RetValue = -3;
             }
 
@@ -1256,7 +1256,7 @@ namespace HABGSync
             {
                 string s = String.Format("Unexpected exception caught\n\nError Details:{0}", e);
                 OurLogger.Log(s, LogLevels.Standard);
-                MessageBox.Show(s, "Handy Address Book Sync to Google");
+                MessageBox.Show(s, Constants.szGSyncAppName);
                 RetValue = -4;
             }
             finally
