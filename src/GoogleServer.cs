@@ -655,7 +655,7 @@ namespace HABGSync
                 // When myContacts is not in m_systemgroups, every membership of a cloned person is
                 // removed.
                 string syscat = null;
-                if (!m_systemgroups.TryGetValue("myContacts", out syscat))
+                if (!m_systemgroups.TryGetValue(GoogleSystemGroups.MyContacts_PAPI, out syscat))
                 {
                     syscat = null;
                 }
@@ -679,7 +679,7 @@ namespace HABGSync
             strMapping = "";
             // New contacts are forced into myContacts. Updates keep an existing myContacts
             // membership from the clone instead.
-            if (bForceIntoMyContacts && m_systemgroups.TryGetValue("myContacts", out strMapping))
+            if (bForceIntoMyContacts && m_systemgroups.TryGetValue(GoogleSystemGroups.MyContacts_PAPI, out strMapping))
             {
                 Membership m = new Membership();
                 m.ContactGroupMembership = new ContactGroupMembership();
@@ -693,7 +693,7 @@ namespace HABGSync
             {
                 // Skip myConntacts if we're forcing back inToMyContacts already done above in that case ... myContacts is a special
                 // system category because it can be explicitly removed from a contact
-                if (bForceIntoMyContacts && (s == "myContacts" || s == "Contacts"))
+                if (bForceIntoMyContacts && (s == GoogleSystemGroups.MyContacts_PAPI || s == GoogleSystemGroups.MyContacts))
                 {
                     continue;
                 }
@@ -1207,7 +1207,7 @@ namespace HABGSync
                 string strMapping;
                 // System groups and "Contacts" are never created as user groups. Adding a name
                 // already in m_usergroups would throw on the Add below.
-                if (!m_systemgroups.TryGetValue(s, out strMapping) && !(s == "Contacts"))
+                if (!m_systemgroups.TryGetValue(s, out strMapping) && !(s == GoogleSystemGroups.MyContacts))
                 {
                     SyncWorker.OurLogger.Log(string.Format("Adding group to Google: {0}", s), LogLevels.Detailed);
                     
