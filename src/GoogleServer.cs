@@ -1026,58 +1026,58 @@ namespace HABGSync
                 bccr.Sources = new List<string>();
                 bccr.Sources.Add("READ_SOURCE_TYPE_CONTACT");
 
-                int ell = 0;
+                int nInBatch = 0;
                 foreach (Person p in googlepeople)
                 {
                     ContactToCreate ctc = new ContactToCreate();
                     ctc.ContactPerson = p;
 
                     bccr.Contacts.Add(ctc);
-                    ell++;
+                    nInBatch++;
 
-                    if (ell == 200)
+                    if (nInBatch == 200)
                     {
-                        SyncWorker.Status = string.Format("Adding {0} of {1} Contacts to Google", nAdded+ell, contactlist.Count);
+                        SyncWorker.Status = string.Format("Adding {0} of {1} Contacts to Google", nAdded+nInBatch, contactlist.Count);
 
                         BatchCreateContactsResponse response = peopleResource.BatchCreateContacts(bccr).Execute();
                   
                         // Make sure we have a created people object ref and the right number back
-                        if (response.CreatedPeople == null || response.CreatedPeople.Count != ell)
+                        if (response.CreatedPeople == null || response.CreatedPeople.Count != nInBatch)
                         {
-                            throw new ApplicationException(string.Format("Error adding new contacts to Google ({0} of {1} added)", response.CreatedPeople==null?0:response.CreatedPeople.Count, ell));
+                            throw new ApplicationException(string.Format("Error adding new contacts to Google ({0} of {1} added)", response.CreatedPeople==null?0:response.CreatedPeople.Count, nInBatch));
                         }
 
                         UpddateGoogleIDFromBatchCreateContactsResponse(response, contactlist);
 
                         // Set out the number of contacts we've added (regardless of whether we're finished or not)
-                        nAdded += ell;
+                        nAdded += nInBatch;
                         // Contact creation fills the first half of this job's share of progress
                         // and photos fill the second half. For example, with 50 contacts,
                         // nJobPercent 40 and 25 added, progress is start + 10.
                         SyncWorker.PercentDone = start_percent + (int)(((double)nAdded) / contactlist.Count * nJobPercent / 2);
 
                         bccr.Contacts.Clear();
-                        ell = 0;
+                        nInBatch = 0;
                     }
                 }
                 
                 // Get any contacts that didn't fill the entire batch
-                if (ell > 0)
+                if (nInBatch > 0)
                 {
-                    SyncWorker.Status = string.Format("Adding {0} of {1} Contacts to Google", nAdded + ell, contactlist.Count);
+                    SyncWorker.Status = string.Format("Adding {0} of {1} Contacts to Google", nAdded + nInBatch, contactlist.Count);
 
                     BatchCreateContactsResponse response = peopleResource.BatchCreateContacts(bccr).Execute();
 
                     // Make sure we have a created people object ref and the right number back
-                    if (response.CreatedPeople == null || response.CreatedPeople.Count != ell)
+                    if (response.CreatedPeople == null || response.CreatedPeople.Count != nInBatch)
                     {
-                        throw new ApplicationException(string.Format("Error adding new contacts to Google ({0} of {1} added)", response.CreatedPeople == null ? 0 : response.CreatedPeople.Count, ell));
+                        throw new ApplicationException(string.Format("Error adding new contacts to Google ({0} of {1} added)", response.CreatedPeople == null ? 0 : response.CreatedPeople.Count, nInBatch));
                     }
 
                     UpddateGoogleIDFromBatchCreateContactsResponse(response, contactlist);
 
                     // Set out the number of contacts we've added (regardless of whether we're finished or not)
-                    nAdded += ell;
+                    nAdded += nInBatch;
                     SyncWorker.PercentDone = start_percent + (int)(((double)nAdded) / contactlist.Count * nJobPercent / 2);
                 }
             }
@@ -1379,23 +1379,23 @@ namespace HABGSync
                 PeopleResource peopleResource = new PeopleResource(pss);
                 BatchDeleteContactsRequest bdcr = new BatchDeleteContactsRequest();
                 bdcr.ResourceNames = new List<string>();
-                int ell = 0;
+                int nInBatch = 0;
                 // Batches of 500 resource names per delete request, plus one request for the
                 // remainder. For example, 1200 names take three requests of 500, 500 and 200.
                 for (int i = 0; i < reslist.Count; i++)
                 {
                     bdcr.ResourceNames.Add(reslist[i]);
-                    ell++;
-                    if (ell == 500)
+                    nInBatch++;
+                    if (nInBatch == 500)
                     {
                         peopleResource.BatchDeleteContacts(bdcr).Execute();
                         bdcr.ResourceNames.Clear();
-                        ell = 0;
+                        nInBatch = 0;
                     }
                 }
 
                 // Execute batch for remaining names
-                if (ell > 0)
+                if (nInBatch > 0)
                 {
                     peopleResource.BatchDeleteContacts(bdcr).Execute();
                 }
@@ -2516,23 +2516,23 @@ namespace HABGSync
                 PeopleResource peopleResource = new PeopleResource(pss);
                 BatchDeleteContactsRequest bdcr = new BatchDeleteContactsRequest();
                 bdcr.ResourceNames = new List<string>();
-                int ell = 0;
+                int nInBatch = 0;
                 // Same 500-name batching as DeleteAllContacts_PAPI. A failed batch fails as a
                 // whole and stops the remaining batches.
                 for (int i = 0; i < contactlist.Count; i++)
                 {
                     bdcr.ResourceNames.Add(contactlist[i].GoogleID);
-                    ell++;
-                    if (ell == 500)
+                    nInBatch++;
+                    if (nInBatch == 500)
                     {
                         peopleResource.BatchDeleteContacts(bdcr).Execute();
                         bdcr.ResourceNames.Clear();
-                        ell = 0;
+                        nInBatch = 0;
                     }
                 }
 
                 // Execute batch for remaining names
-                if (ell > 0)
+                if (nInBatch > 0)
                 {
                     peopleResource.BatchDeleteContacts(bdcr).Execute();
                 }
@@ -2716,7 +2716,7 @@ namespace HABGSync
             {
                 // First get all the Google persons corresponding to what the CommonContact says they are
                 List<PersonResponse> googletomodify = new List<PersonResponse>();
-                int ell = 0;
+                int nInBatch = 0;
                 try
                 {
                     PeopleResource.GetBatchGetRequest gpr = new PeopleResource.GetBatchGetRequest(pss);
@@ -2727,22 +2727,22 @@ namespace HABGSync
                     foreach (CommonContact c in contactlist)
                     {
                         reslist.Add(c.GoogleID);
-                        ell++;
+                        nInBatch++;
                         // Batches of 200 resource names per batch get. reslist is reused, so it is
                         // cleared only after Execute has sent the request.
-                        if (ell == 200)
+                        if (nInBatch == 200)
                         {
                             gpr.ResourceNames = reslist;
                             GetPeopleResponse gpr2 = gpr.Execute();
                             UpddateGoogleIDFromBatchGetRequest(gpr2, contactlist);
                             googletomodify.AddRange(gpr2.Responses);
-                            ell = 0;
+                            nInBatch = 0;
                             reslist.Clear();
                         }
                     }
 
                     // Execute batch for remaining names
-                    if (ell > 0)
+                    if (nInBatch > 0)
                     {
                         gpr.ResourceNames = reslist;
                         GetPeopleResponse gpr2 = gpr.Execute();
@@ -2768,7 +2768,7 @@ namespace HABGSync
                 bupr.Sources = new List<string>();
                 bupr.Sources.Add("READ_SOURCE_TYPE_CONTACT");
                 Dictionary<string, Person> modified = new Dictionary<string, Person>();
-                ell = 0;
+                nInBatch = 0;
 
                 try
                 {
@@ -2797,22 +2797,22 @@ namespace HABGSync
 
                                 // Insert converted person into the batch request
                                 modified.Add(pr.Person.ResourceName, pr.Person);
-                        ell++;
+                        nInBatch++;
                         // Batches of 200 contacts per update request. After each batch the
                         // returned resource names are written back into contactlist before the
                         // next lookups.
-                        if (ell == 200)
+                        if (nInBatch == 200)
                         {
                             bupr.Contacts = modified;
                             busr = peopleResource.BatchUpdateContacts(bupr).Execute();
                             UpddateGoogleIDFromBatchUpdateRequest(busr, contactlist, modified);
-                            ell = 0;
+                            nInBatch = 0;
                             modified.Clear();
                         }
                     }
 
                     // Execute batch for remaining names
-                    if (ell > 0)
+                    if (nInBatch > 0)
                     {
                         bupr.Contacts = modified;
                         busr = peopleResource.BatchUpdateContacts(bupr).Execute();

@@ -361,9 +361,9 @@ namespace HABGSync
                     cats = cats.Trim();
                     if (cats.Length > 0)
                     {
-                        foreach (string LG in cats.Split(new char[] { ',' }))
+                        foreach (string category in cats.Split(new char[] { ',' }))
                         {
-                            handycontact.Categories.Add(LG.Trim());
+                            handycontact.Categories.Add(category.Trim());
                         }
                     }
                     continue;
@@ -558,10 +558,10 @@ namespace HABGSync
                 sw.WriteLine("STARTDATA:{0},{1}", (int)HandyCommands.AddCategories, IntPtr.Zero);
                 sw.WriteLine("1");
                 sw.WriteLine("{0}", Googlecustomcategories.Count);
-                foreach (string LG in Googlecustomcategories)
+                foreach (string category in Googlecustomcategories)
                 {
                     // Category names are escaped like every other Handy field.
-                    sw.WriteLine(encode_handyfield(LG));
+                    sw.WriteLine(encode_handyfield(category));
                 }
                 sw.WriteLine("ENDDATA");
             }
