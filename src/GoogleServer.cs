@@ -765,9 +765,10 @@ namespace HABGSync
             // Organizations (assume one)
             if (bClonedPerson && p.Organizations != null)
             {
-                for (int i = 0; i < p.Organizations.Count; i--, i++)
+                for (int i = 0; i < p.Organizations.Count; i++)
                 {
                     p.Organizations.RemoveAt(i);
+                    i--;
                 }
             }
 
@@ -1148,7 +1149,7 @@ namespace HABGSync
                             // Adds the photo half on top of the contact half. The divisor is the
                             // full contact count rather than the photo count, so when not every
                             // contact has a photo this stage ends below start + nJobPercent.
-                            SyncWorker.PercentDone = start_percent + (int)(nJobPercent / 2) + (int)(((double)nAdded) / contactlist.Count * nJobPercent / 2);
+                            SyncWorker.PercentDone = start_percent + nJobPercent / 2 + (int)(((double)nAdded) / contactlist.Count * nJobPercent / 2);
 
                             break;
                         }
@@ -2448,9 +2449,8 @@ namespace HABGSync
             // Return a list of all changed or deleted contacts in the GoogleID form the base server class uses
             // NOTE: due to some sort of lag issue, Google sometimes returns contacts in this modified list that aren't actually past the sync token / that we've already seen before if
             //       they've been multiply modified ... started happening with the full get all contacts version of this above ...
-            DateTime comparer = new DateTime();
             // Make sure to add add one second to the last update time ... allows us to filter exact second repeats below
-            comparer = lastupdatetime.AddSeconds(1);
+            DateTime comparer = lastupdatetime.AddSeconds(1);
             // Drops contacts whose Google update time is not strictly after the last sync time
             // plus one second. Deleted contacts skip this check because they carry no update time.
             // For example, with a last sync at 10:00:00.000Z the comparer is 10:00:01.000Z, so a
@@ -2785,7 +2785,7 @@ namespace HABGSync
                                 // ConvertCommon2GooglePerson returns the Person it was given when
                                 // one is passed, so this edits pr.Person in place. That edited
                                 // object is what goes into the batch below.
-                                Person p = ConvertCommon2GooglePerson(pr.Person, c, false);
+                                ConvertCommon2GooglePerson(pr.Person, c, false);
                                 bFound = true;
                                 break;
                             }

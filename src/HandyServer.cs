@@ -736,8 +736,7 @@ namespace HABGSync
             // The date sent to Handy has whole-second precision. Moving one second past the last
             // sync avoids returning contacts changed in that same second again. For example, a
             // last sync at 10:15:30.7 asks for changes from 10:15:31 on.
-            DateTime OneSecondPastLastSync = lastsynctime;
-            OneSecondPastLastSync = OneSecondPastLastSync.AddSeconds(1);
+            DateTime OneSecondPastLastSync = lastsynctime.AddSeconds(1);
             StreamWriter sw = null;
             try
             {
